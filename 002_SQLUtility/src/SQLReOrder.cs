@@ -479,8 +479,8 @@ namespace SQLUtility
 			dsObjectDep.Dispose();
 
 			// For "a.sql" this gives "aorder.sql" and the log "alog.sql".
-			string outputFile = Path.ChangeExtension(inputFile, Path.GetExtension(inputFile).Replace(".", "order."));
-			string logFile = Path.ChangeExtension(inputFile, Path.GetExtension(inputFile).Replace(".", "log."));
+			string outputFile = Path.ChangeExtension(inputFile, null) + Path.GetExtension(inputFile).Replace(".", "order.");
+			string logFile = Path.ChangeExtension(inputFile, null) + Path.GetExtension(inputFile).Replace(".", "log.");
 
 			try
 			{

@@ -117,7 +117,7 @@ namespace PelreTec.Framework
 				MethodBase method = frame.GetMethod();
 				sLog += "   " + method.DeclaringType.Namespace + "." + method.DeclaringType.Name + ": " + method.ToString();
 				// File name and line number are appended only when the frame reports a file name.
-				if (frame.GetFileName() != string.Empty) sLog += " in " + frame.GetFileName() + ":" + frame.GetFileLineNumber();
+				if (frame.GetFileName() != null) sLog += " in " + frame.GetFileName() + ":" + frame.GetFileLineNumber();
 				sLog += "\r\n";
 			}
 			return sLog;

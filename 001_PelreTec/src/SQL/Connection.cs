@@ -227,9 +227,8 @@ namespace PelreTec.SQL
 				case "System.Byte[]":
 					byte[] binData = (byte[])FieldValue;
 					StringBuilder sBin = new StringBuilder((binData.Length + 1) * 2);
-					// Each byte uses format "X" with no padding, e.g. 10 gives "A" and 255 gives
-					// "FF".
-					for (int i=0;i<binData.Length;i++) sBin.Append(binData[i].ToString("X"));
+					// Each byte uses two hex digits, e.g. 10 gives "0A" and 255 gives "FF".
+					for (int i=0;i<binData.Length;i++) sBin.Append(binData[i].ToString("X2"));
 					return "0x" + sBin.ToString();
 				default:
 					return FieldValue.ToString();

@@ -231,9 +231,9 @@ namespace PelreTec.SQL
 			{
 				FileStream fs = new FileStream(xmlFilename, System.IO.FileMode.Create);
 				XmlTextWriter xmlwriter=new XmlTextWriter(fs,Encoding.Unicode);
-				// IgnoreSchema writes data only, with no inline schema. The file is written as
-				// UTF-16.
-				Data.WriteXml(xmlwriter, XmlWriteMode.IgnoreSchema);
+				// WriteSchema writes the schema inline, so XmlRead (ReadSchema) gets the tables and
+				// column types back. The file is written as UTF-16.
+				Data.WriteXml(xmlwriter, XmlWriteMode.WriteSchema);
 				xmlwriter.Close();
 			}
 		}
