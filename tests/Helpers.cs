@@ -88,9 +88,9 @@ public static class Ui
 				ManualResetEvent ready = new ManualResetEvent(false);
 				Thread t = new Thread(delegate() {
 					host = new Form();
-					host.CreateControl();
+					IntPtr handle = host.Handle;
 					System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
-					timer.Interval = 100;
+					timer.Interval = 20;
 					timer.Tick += new EventHandler(Tick);
 					timer.Start();
 					ready.Set();
@@ -131,6 +131,13 @@ public static class Ui
 		((ICollection)Application.OpenForms).CopyTo(forms, 0);
 		foreach (Form f in forms)
 		{
+			// "取消"：在进度窗口运行时按下它的取消按钮
+			Button cancel = f is PelreTec.Windows.FormProgress ? (Button)Field(f, "btnCancel") : null;
+			if (cancel != null && f.Visible && cancel.Enabled && cancel.Text == "取消" && answers.Count > 0 && (string)answers.Peek() == "取消")
+			{
+				answers.Dequeue();
+				cancel.PerformClick();
+			}
 			string type = f.GetType().Name;
 			if (!f.Modal || (type != "MessageBoxForm" && type != "DialogForm")) continue;
 			if (type == "MessageBoxForm") Messages.Add(Field(f, "msgbox_text"));
