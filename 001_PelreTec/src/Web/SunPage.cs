@@ -56,8 +56,8 @@ namespace PelreTec.Web
 			string s = PageParam(name);
 			try 
 			{
-				// An empty string from PageParam converts to 0, not to defaultVal, so a missing
-				// parameter yields 0; only text that fails to parse falls back to the default.
+				// An empty string from PageParam does not convert either, so a missing parameter
+				// falls back to defaultVal, as the header above says.
 				return System.Convert.ToInt32(s);}
 			catch (Exception)
 			{ 	
