@@ -219,6 +219,25 @@ public class WebTests : IClassFixture<WebHost>
 	}
 
 	[Fact]
+	public void ClientScriptsGoIntoTheirAttributes()
+	{
+		string html = WebHost.Text(web.Get("Check.aspx", null)).Replace("&#39;", "'");
+		Assert.Contains("onload=\"alert('name\\'s empty');Form1.txtName.focus();Form1.txtName.select();\"", html);
+		Assert.Contains("onkeydown=\"if(event.keyCode == 13){document.getElementById('btnGo').click();event.returnValue=false;}\"", html);
+		Assert.Contains("onclick=\"return confirm('it\\'s ok?');", html);
+		Assert.Contains("onload=\"javascript:if (style.height&lt;frame1.document.body.scrollHeight) {style.width=frame1.document.body.scrollWidth+16;}" +
+			"else {style.width=frame1.document.body.scrollWidth;}\"", html);
+	}
+
+	[Fact]
+	public void FileDownloadSendsTheFileUnderItsNameWithTheExtension()
+	{
+		HttpWebResponse resp = web.Get("Check.aspx?download=conf", null);
+		Assert.Equal("attachment; filename=conf.config", resp.Headers["Content-Disposition"]);
+		Assert.Contains("<appSettings>", WebHost.Text(resp));
+	}
+
+	[Fact]
 	public void ReferrerCheckComparesTheFileNameOnly()
 	{
 		Assert.Contains("referrer=True", WebHost.Text(web.Get("Check.aspx", "http://elsewhere.example/any/default.aspx?x=1")));
