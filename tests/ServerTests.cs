@@ -134,7 +134,7 @@ public class ServerTests
 
 		SqlException e = Assert.Throws<SqlException>(delegate() { c.ExecuteSql("INSERT INTO [item] ([id], [name]) VALUES (7, 'x')"); });
 		Assert.Equal(544, e.Number);
-		c.ExecuteSql("SET IDENTITY_INSERT [item] ON");
+		c.ExecuteSql("SET IDENTITY_INSERT [dbo].[item] ON");
 		Assert.Equal(1, c.ExecuteSql("INSERT INTO [item] ([id], [name]) VALUES (7, 'x')"));
 		Assert.Equal(8107, Assert.Throws<SqlException>(delegate() { c.ExecuteSql("SET IDENTITY_INSERT child ON"); }).Number);
 		c.ExecuteSql("SET IDENTITY_INSERT [item] OFF");

@@ -86,10 +86,16 @@ namespace SqlServer
 			@"\s+|--[^\n]*|/\*.*?\*/|[Nn]?'(?:[^']|'')*'|\[(?:[^\]]|\]\])*\]|""[^""]*""|0[xX][0-9A-Fa-f]*|" +
 			@"@@\w+|[\w@#$]+|<>|<=|>=|!=|\|\||.", RegexOptions.Singleline);
 
+		/// <summary>
+		/// 词的列表；所有者前缀 dbo. 或 [dbo]. 在这里去掉
+		/// </summary>
 		private static ArrayList Tokens(string sql)
 		{
 			ArrayList list = new ArrayList();
 			foreach (Match m in Lexer.Matches(sql)) list.Add(m.Value);
+			for (int i = list.Count - 2; i >= 0; i--)
+				if ((string)list[i + 1] == "." && (Is(list[i], "dbo") || Is(list[i], "[dbo]")) && (i == 0 || (string)list[i - 1] != "."))
+					list.RemoveRange(i, 2);
 			return list;
 		}
 		private static bool Blank(string t)
@@ -271,7 +277,7 @@ namespace SqlServer
 		}
 
 		/// <summary>
-		/// T-SQL 到 SQLite：去掉 dbo. 前缀，N'..' 和 0x..，字符串相加，@@VERSION，@@ROWCOUNT，OBJECT_ID('name')
+		/// T-SQL 到 SQLite：N'..' 和 0x..，字符串相加，@@VERSION，@@ROWCOUNT，OBJECT_ID('name')
 		/// </summary>
 		private static string Rewrite(ArrayList tokens)
 		{
@@ -290,11 +296,6 @@ namespace SqlServer
 
 				string u = t.ToUpper();
 				bool joins = false;
-				if ((u == "DBO" || u == "[DBO]") && next == "." && lastWord != ".")
-				{
-					i = n;
-					continue;
-				}
 				if (u == "OBJECT_ID" && next == "(")
 				{
 					ArrayList w = Words(tokens.GetRange(n, Math.Min(tokens.Count - n, 7)));
