@@ -170,21 +170,23 @@ namespace SqlServer
 		private static ArrayList Split(ArrayList tokens)
 		{
 			ArrayList result = new ArrayList();
-			ArrayList cur = new ArrayList();
-			string last = "";
+			ArrayList cur = new ArrayList(), w = new ArrayList();		// 当前语句的词，和其中有意义的词
 			foreach (string t in tokens)
 			{
-				ArrayList w = Words(cur);
 				bool trigger = w.Count > 1 && Is(w[0], "CREATE") && (Is(w[1], "TRIGGER") || (w.Count > 2 && Is(w[2], "TRIGGER")));
-				if (t == ";" && (!trigger || Is(last, "END")))
+				if (t == ";" && (!trigger || Is(w[w.Count - 1], "END")))
 				{
 					if (w.Count > 0) result.Add(cur);
 					cur = new ArrayList();
+					w = new ArrayList();
 				}
-				else cur.Add(t);
-				if (!Blank(t)) last = t;
+				else
+				{
+					cur.Add(t);
+					if (!Blank(t)) w.Add(t);
+				}
 			}
-			if (Words(cur).Count > 0) result.Add(cur);
+			if (w.Count > 0) result.Add(cur);
 			return result;
 		}
 
