@@ -151,10 +151,12 @@ public class FormTests
 	[Fact]
 	public void ScriptReorderPutsUsedViewsFirstAndLogsUnknownLines()
 	{
-		Db.Use(Db.Create("CREATE TABLE t (a INT)", "CREATE VIEW v_used AS SELECT a FROM t", "CREATE VIEW v_user AS SELECT a FROM v_used"));
+		Db.Use(Db.Create("CREATE TABLE t (a INT)", "CREATE VIEW v_used AS SELECT a FROM t", "CREATE VIEW v_user AS SELECT a FROM v_used",
+			"CREATE FUNCTION f_rows () RETURNS TABLE AS RETURN (SELECT a FROM t)"));
 		string file = Temp(".sql");
 		File.WriteAllText(file, "CREATE VIEW dbo.v_user\r\nAS\r\nSELECT a FROM dbo.v_used\r\nGO\r\n\r\nCREATE TABLE [dbo].[t] (\r\n\t[a] [int] NULL\r\n)\r\nGO\r\n\r\n" +
-			"CREATE VIEW dbo.v_used\r\nAS\r\nSELECT a FROM dbo.t\r\nGO\r\n\r\nPRINT 'hello'\r\n");
+			"CREATE VIEW dbo.v_used\r\nAS\r\nSELECT a FROM dbo.t\r\nGO\r\n\r\nPRINT 'hello'\r\n\r\n" +
+			"CREATE FUNCTION dbo.f_rows ()\r\nRETURNS TABLE\r\nAS\r\nRETURN (SELECT a FROM dbo.t)\r\nGO\r\n");
 		Ui.Run(delegate() {
 			Ui.Call(new FormMain(), "btnReOrder_Click");
 		}, file, "OK");
@@ -163,6 +165,8 @@ public class FormTests
 		string order = File.ReadAllText(name + "order.sql");
 		Assert.True(order.IndexOf("CREATE TABLE [dbo].[t]") < order.IndexOf("CREATE VIEW dbo.v_used"));
 		Assert.True(order.IndexOf("CREATE VIEW dbo.v_used") < order.IndexOf("CREATE VIEW dbo.v_user"));
+		// 表值函数（类型 IF）也要写出
+		Assert.True(order.IndexOf("CREATE TABLE [dbo].[t]") < order.IndexOf("CREATE FUNCTION dbo.f_rows"));
 		Assert.Contains("16\tPRINT 'hello'", File.ReadAllText(name + "log.sql"));
 	}
 

@@ -397,7 +397,8 @@ namespace SQLUtility
 				SELECT DISTINCT sysobjects_all.name, sysobjects_dep.name AS dep_name FROM sysobjects sysobjects_dep
 				RIGHT OUTER JOIN sysdepends ON sysobjects_dep.id = sysdepends.depid 
 				RIGHT OUTER JOIN sysobjects sysobjects_all ON sysdepends.id = sysobjects_all.id
-				WHERE sysobjects_all.type = 'V' OR sysobjects_all.type = 'P' OR sysobjects_all.type ='FN' OR sysobjects_all.type = 'TR'";
+				WHERE sysobjects_all.type = 'V' OR sysobjects_all.type = 'P' OR sysobjects_all.type ='FN' OR sysobjects_all.type = 'TR'
+				OR sysobjects_all.type = 'IF' OR sysobjects_all.type = 'TF'";
 			dsObjectDep = db.DataSet(sSQL);
 
 			if (dsObjectDep.IsNull)
@@ -489,8 +490,9 @@ namespace SQLUtility
 				OutFile.WriteLine(s_object);
 				OutFile.Close();
 			}
-			catch (Exception)
+			catch (Exception e)
 			{
+				ErrorDetailed = e.Message;
 				return false;
 			}
 
@@ -506,8 +508,9 @@ namespace SQLUtility
 
 				LogFile.Close();
 			}
-			catch (Exception)
+			catch (Exception e)
 			{
+				ErrorDetailed = e.Message;
 				return false;
 			}
 

@@ -72,7 +72,7 @@ namespace SqlServer
 			c = new SqliteConnection("Data Source=" + FileOf(db));
 			c.Open();
 			Run(c, "PRAGMA journal_mode=WAL; PRAGMA foreign_keys=ON; " +
-				"CREATE TABLE IF NOT EXISTS sysprocedures (name TEXT PRIMARY KEY COLLATE NOCASE, params TEXT, body TEXT)");
+				"CREATE TABLE IF NOT EXISTS sysprocedures (name TEXT PRIMARY KEY COLLATE NOCASE, params TEXT, body TEXT, type TEXT)");
 			Connections[db.ToLower()] = c;
 			return c;
 		}
@@ -142,8 +142,8 @@ namespace SqlServer
 			ArrayList words = Words(tokens);
 			if (words.Count == 0) return;
 
-			// CREATE PROCEDURE 占用整个批
-			if (words.Count > 2 && Is(words[0], "CREATE") && (Is(words[1], "PROC") || Is(words[1], "PROCEDURE")))
+			// CREATE PROCEDURE / FUNCTION 占用整个批
+			if (words.Count > 2 && Is(words[0], "CREATE") && (Is(words[1], "PROC") || Is(words[1], "PROCEDURE") || Is(words[1], "FUNCTION")))
 			{
 				CreateProcedure(c, sql);
 				results.Add(new Result());
@@ -421,20 +421,27 @@ namespace SqlServer
 
 
 		// 存储过程 *************************************************************
-		private static Regex ProcHead = new Regex(@"^(?:\s+|--[^\n]*|/\*.*?\*/)*CREATE\s+PROC(?:EDURE)?\s+(\S+)(.*?)\bAS\b(.*)$",
+		private static Regex ProcHead = new Regex(@"^(?:\s+|--[^\n]*|/\*.*?\*/)*CREATE\s+(PROC(?:EDURE)?|FUNCTION)\s+(\S+)(.*?)\bAS\b(.*)$",
 			RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
+		/// <summary>
+		/// 过程的类型为 P；函数只保存供系统表使用：RETURNS TABLE 为 IF，RETURNS @变量 TABLE 为 TF，其余为 FN
+		/// </summary>
 		private void CreateProcedure(SqliteConnection c, string sql)
 		{
 			Match m = ProcHead.Match(sql);
 			if (!m.Success) throw new SqlError(102, "Incorrect syntax near 'PROCEDURE'.");
-			string name = Name(m.Groups[1].Value);
+			string name = Name(m.Groups[2].Value);
 			if (Procedure(c, name) != null) throw new SqlError(2714, "There is already an object named '" + name + "' in the database.");
-			using (SqliteCommand cmd = new SqliteCommand("INSERT INTO sysprocedures (name, params, body) VALUES (@name, @params, @body)", c))
+			string type = !Is(m.Groups[1].Value, "FUNCTION") ? "P" :
+				Regex.IsMatch(m.Groups[3].Value, @"\bRETURNS\s+TABLE\b", RegexOptions.IgnoreCase) ? "IF" :
+				Regex.IsMatch(m.Groups[3].Value, @"\bRETURNS\s+@\w+\s+TABLE\b", RegexOptions.IgnoreCase) ? "TF" : "FN";
+			using (SqliteCommand cmd = new SqliteCommand("INSERT INTO sysprocedures (name, params, body, type) VALUES (@name, @params, @body, @type)", c))
 			{
 				cmd.Parameters.Add(new SqliteParameter("@name", name));
-				cmd.Parameters.Add(new SqliteParameter("@params", m.Groups[2].Value.Trim()));
-				cmd.Parameters.Add(new SqliteParameter("@body", m.Groups[3].Value));
+				cmd.Parameters.Add(new SqliteParameter("@params", m.Groups[3].Value.Trim()));
+				cmd.Parameters.Add(new SqliteParameter("@body", m.Groups[4].Value));
+				cmd.Parameters.Add(new SqliteParameter("@type", type));
 				cmd.ExecuteNonQuery();
 			}
 		}
@@ -517,8 +524,8 @@ namespace SqlServer
 					(name.StartsWith("sqlite_") || name == "sysprocedures") ? "S" : "U";
 				all.Add(new object[] { Id(name), name, type, o[2] == null ? "" : o[2] });
 			}
-			foreach (object[] o in Query(c, "SELECT name, body FROM main.sysprocedures").Rows)
-				all.Add(new object[] { Id((string)o[0]), o[0], "P", o[1] });
+			foreach (object[] o in Query(c, "SELECT name, body, type FROM main.sysprocedures").Rows)
+				all.Add(new object[] { Id((string)o[0]), o[0], o[2], o[1] });
 
 			foreach (object[] o in all)
 			{
@@ -553,7 +560,7 @@ namespace SqlServer
 							colids[((string)o[1]).ToLower() + "." + ((string)fk[3]).ToLower()],
 							to == null ? null : colids[rtable + "." + ((string)to).ToLower()], Convert.ToInt32(fk[1]) + 1 });
 					}
-				if ((string)o[2] == "V" || (string)o[2] == "TR" || (string)o[2] == "P")
+				if ((string)o[2] != "U" && (string)o[2] != "S")
 					foreach (object[] d in all)
 						if (d != o && Regex.IsMatch((string)o[3], @"(?<![\w@#$])" + Regex.Escape((string)d[1]) + @"(?![\w@#$])", RegexOptions.IgnoreCase))
 							depends.Add(new object[] { o[0], d[0] });
