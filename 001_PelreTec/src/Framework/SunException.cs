@@ -89,7 +89,7 @@ namespace PelreTec.Framework
 		public static string FormatExceptions(Exception e)
 		{
 			// 添加文件头
-			string sLog = string.Format("##### {0:yyyy-MM-dd hh:mm:ss} - {1} #####\r\n", DateTime.Now, System.Environment.OSVersion);
+			string sLog = string.Format("##### {0:yyyy-MM-dd HH:mm:ss} - {1} #####\r\n", DateTime.Now, System.Environment.OSVersion);
 			// 添加异常信息
 			for (Exception oException = e; oException != null; oException = oException.InnerException)
 				sLog += FormatException(oException);

@@ -86,9 +86,17 @@ namespace PelreTec.SQL
 			SqlCommand cmd = new SqlCommand(sql, cnn);
 			cnn.Open();		// 必须先打开数据库链接
 			// With CloseConnection the connection stays open until the returned reader is closed,
-			// so callers must close it.
-			SqlDataReader dr = cmd.ExecuteReader(System.Data.CommandBehavior.CloseConnection);
-			return dr;
+			// so callers must close it. A failing statement closes it here.
+			try
+			{
+				SqlDataReader dr = cmd.ExecuteReader(System.Data.CommandBehavior.CloseConnection);
+				return dr;
+			}
+			catch
+			{
+				cnn.Close();
+				throw;
+			}
 		}
 		/// <summary>
 		/// 创建DataSet
@@ -112,10 +120,16 @@ namespace PelreTec.SQL
 			SqlDataAdapter cmd = new SqlDataAdapter(sql, cnn);
 			System.Data.DataSet dst = new System.Data.DataSet();
 			cnn.Open();
-			dst.Clear();
-			cmd.Fill(dst);
-			cmd.Dispose();
-			cnn.Dispose();
+			try
+			{
+				dst.Clear();
+				cmd.Fill(dst);
+			}
+			finally
+			{
+				cmd.Dispose();
+				cnn.Dispose();
+			}
 			return dst;
 		}
 		/// <summary>
@@ -127,9 +141,15 @@ namespace PelreTec.SQL
 			SqlConnection cnn = new SqlConnection(ConnectionString);
 			SqlDataAdapter cmd = new SqlDataAdapter(sql, cnn);
 			cnn.Open();
-			cmd.Fill(ds.Data, srcTable);
-			cmd.Dispose();
-			cnn.Dispose();
+			try
+			{
+				cmd.Fill(ds.Data, srcTable);
+			}
+			finally
+			{
+				cmd.Dispose();
+				cnn.Dispose();
+			}
 		}
 		/// <summary>
 		/// 执行SQL语句
@@ -142,8 +162,14 @@ namespace PelreTec.SQL
 			SqlConnection cnn = new SqlConnection(ConnectionString);
 			SqlCommand cmd = new SqlCommand(sql, cnn);
 			cnn.Open();
-			rs = cmd.ExecuteNonQuery();
-			cnn.Close();			
+			try
+			{
+				rs = cmd.ExecuteNonQuery();
+			}
+			finally
+			{
+				cnn.Close();
+			}
 			return rs;
 		}
 		/// <summary>
@@ -157,10 +183,17 @@ namespace PelreTec.SQL
 		{
 			DataReader dr = DataReader(sql);
 			object result;		// 只有一行处理，多行可用sql限制
-			// Only the first row is read. An unknown column name throws from GetOrdinal.
-			if(dr.Read() && !dr.FieldIsNull(valueField)) result = dr.FieldValue(valueField);
-			else result = defaultValue;
-			dr.Close();
+			// Only the first row is read. An unknown column name throws from GetOrdinal, and the
+			// reader is closed all the same.
+			try
+			{
+				if(dr.Read() && !dr.FieldIsNull(valueField)) result = dr.FieldValue(valueField);
+				else result = defaultValue;
+			}
+			finally
+			{
+				dr.Close();
+			}
 			return result;
 		}
 		/// <summary>

@@ -213,12 +213,14 @@ namespace PelreTec.SQL
 		{
 			if (srcDs == null) return 0;
 			if (Data == null) Data = new System.Data.DataSet();
-			int i;
+			int i, n = 0;
 			for(i=0; i<srcDs.Tables.Count; i++) {
+				if (Data.Tables.Contains(srcDs.Tables[i].TableName)) continue;
 				DataTable table = srcDs.Tables[i].Copy();
 				Data.Tables.Add(table);
+				n++;
 			}
-			return i;
+			return n;
 		}
 		public int CopyTable(ref PelreTec.SQL.DataSet srcDs) 
 		{
@@ -233,8 +235,14 @@ namespace PelreTec.SQL
 				XmlTextWriter xmlwriter=new XmlTextWriter(fs,Encoding.Unicode);
 				// WriteSchema writes the schema inline, so XmlRead (ReadSchema) gets the tables and
 				// column types back. The file is written as UTF-16.
-				Data.WriteXml(xmlwriter, XmlWriteMode.WriteSchema);
-				xmlwriter.Close();
+				try
+				{
+					Data.WriteXml(xmlwriter, XmlWriteMode.WriteSchema);
+				}
+				finally
+				{
+					xmlwriter.Close();
+				}
 			}
 		}
 		public void XmlRead(string xmlFilename) 
@@ -248,8 +256,14 @@ namespace PelreTec.SQL
 				// A null resolver stops external entities and DTDs from being fetched.
 				xmlreader.XmlResolver = null;
 				Data = new System.Data.DataSet();
-				Data.ReadXml(xmlreader,XmlReadMode.ReadSchema);
-				xmlreader.Close();
+				try
+				{
+					Data.ReadXml(xmlreader,XmlReadMode.ReadSchema);
+				}
+				finally
+				{
+					xmlreader.Close();
+				}
 			}
 		}
 		/// <summary>

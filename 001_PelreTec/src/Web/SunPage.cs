@@ -13,7 +13,7 @@ namespace PelreTec.Web
 {
 	/// <summary>
 	/// Base page that every page derives from; it opens a Connection from the "ConnectionString"
-	/// app setting and clears any body onload script at construction.
+	/// app setting and clears any body onload script when the page loads.
 	/// </summary>
 	public class SunPage : System.Web.UI.Page
 	{
@@ -31,10 +31,15 @@ namespace PelreTec.Web
 		public SunPage()
 		{
 			db = new Connection(SunHelper.AppSetting(DB_ConnectionString));
-			// Passing a null script with Rewrite true removes the body onload attribute, so a page
-			// starts with no leftover onload handler.
-			ClientScript(null,true);
 			LastCheckError = "";
+		}
+		protected override void OnLoad(EventArgs e)
+		{
+			// Passing a null script with Rewrite true removes the body onload attribute, so a page
+			// starts with no leftover onload handler. The body exists, with the onload restored from
+			// view state, only from here on, before the page's own Load handlers.
+			ClientScript(null,true);
+			base.OnLoad(e);
 		}
 		//-------------------------------------------------------------
 		// 根据参数名取得页面传入的请求参数的值。 
