@@ -425,7 +425,7 @@ namespace SqlServer
 			RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
 		/// <summary>
-		/// 过程的类型为 P；函数只保存供系统表使用：RETURNS TABLE 为 IF，RETURNS @变量 TABLE 为 TF，其余为 FN
+		/// 过程和函数存在同一张表中；类型：过程为 P，函数 RETURNS TABLE 为 IF，RETURNS @变量 TABLE 为 TF，其余为 FN
 		/// </summary>
 		private void CreateProcedure(SqliteConnection c, string sql)
 		{
