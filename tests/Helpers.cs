@@ -55,7 +55,7 @@ public static class Db
 	public static string Root(string path)
 	{
 		string dir = AppDomain.CurrentDomain.BaseDirectory;
-		while (!Directory.Exists(Path.Combine(dir, "001_PelreTec"))) dir = Path.GetDirectoryName(dir);
+		while (!Directory.Exists(Path.Combine(dir, "PelreTec"))) dir = Path.GetDirectoryName(dir);
 		return Path.Combine(dir, path);
 	}
 	/// <summary>

@@ -52,7 +52,7 @@ public class ServerTests
 	public void GetSysIdHandsOutConsecutiveBlocksUntilNoneAreLeft()
 	{
 		string db = Db.Create();
-		Db.Script(db, Db.Root("001_PelreTec/sql/get_sysid.sql"));
+		Db.Script(db, Db.Root("PelreTec/sql/get_sysid.sql"));
 		Connection c = Db.Conn(db);
 		c.ExecuteSql("UPDATE sys_id SET last_id = 25");
 		Assert.Equal(1L, c.GetSysId(10));

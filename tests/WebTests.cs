@@ -34,7 +34,7 @@ public class WebHost : IDisposable
 			"INSERT INTO customer (name) VALUES (N'张三')", "INSERT INTO customer (name) VALUES ('Li \"Si\"')");
 		string dir = Path.Combine(Path.GetTempPath(), "web-" + Guid.NewGuid().ToString("N"));
 		Directory.CreateDirectory(Path.Combine(dir, "bin"));
-		foreach (string f in Directory.GetFiles(Db.Root("001_PelreTec/example")))
+		foreach (string f in Directory.GetFiles(Db.Root("PelreTec/example")))
 			File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
 		File.Copy(Db.Root("tests/web/Check.aspx"), Path.Combine(dir, "Check.aspx"));
 		foreach (string f in new string[] { "PelreTec.dll", "SQLDMO.dll" })

@@ -1,5 +1,5 @@
 // SQL-DMO 的替身（stand-in）：SQL-DMO 是 Windows 上的 COM 组件，这里无法获得。
-// 只含 001_PelreTec/src/SQL/DMO.cs 调用的成员；像真的一样经 SqlClient 读 SQL Server 的系统表，
+// 只含 PelreTec/src/SQL/DMO.cs 调用的成员；像真的一样经 SqlClient 读 SQL Server 的系统表，
 // 所发的 SQL 不带任何值：读出整个系统表，在 C# 中挑选需要的行。
 using System;
 using System.Collections;
