@@ -156,7 +156,7 @@ namespace SQLUtility
 
 		private void chkExport_CheckedChanged(object sender, System.EventArgs e)
 		{
-			PelreTec.api.CheckListSet(ref chklstExport, chkExport.Checked);
+			PelreTec.SunHelper.CheckListSet(ref chklstExport, chkExport.Checked);
 		}
 
 		private void btnExport_Click(object sender, System.EventArgs e)
@@ -175,7 +175,7 @@ namespace SQLUtility
 			foreach (int i in chklstExport.CheckedIndices) 
 			{
 				if (PelreTec.Windows.FormProgress.Progress.Canceled
-					&& PelreTec.api.MessageConfirm("您确定要取消数据导出吗？"))
+					&& PelreTec.SunHelper.MessageConfirm("您确定要取消数据导出吗？"))
 				{
 					PelreTec.Windows.FormProgress.Progress.Stop();
 					// Cancelling disposes the DataSet without writing anything, so no partial file
@@ -221,7 +221,7 @@ namespace SQLUtility
 			ds.Dispose();
 
 			PelreTec.Windows.FormProgress.Progress.Report("数据成功保存到："
-				+ saveFileDialog1.FileName + "（" + PelreTec.api.FileSize(saveFileDialog1.FileName, "K")
+				+ saveFileDialog1.FileName + "（" + PelreTec.SunHelper.FileSize(saveFileDialog1.FileName, "K")
 				+ "KB）");
 			
 			PelreTec.Windows.FormProgress.Progress.Stop(true);

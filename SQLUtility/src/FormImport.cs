@@ -155,7 +155,7 @@ namespace SQLUtility
 					chklstImport.Items.Add(tbl.TableName);
 				ds.Dispose();
 							
-				PelreTec.api.CheckListSet(ref chklstImport, chkImport.Checked);
+				PelreTec.SunHelper.CheckListSet(ref chklstImport, chkImport.Checked);
 
 				// The DataSet is loaded twice because the first copy is disposed right after its
 				// table names are read; this second copy is the one import and checking use.
@@ -177,7 +177,7 @@ namespace SQLUtility
 
 		private void chkImport_CheckedChanged(object sender, System.EventArgs e)
 		{
-			PelreTec.api.CheckListSet(ref chklstImport, chkImport.Checked);
+			PelreTec.SunHelper.CheckListSet(ref chklstImport, chkImport.Checked);
 		}
 
 		private static string QuoteIdentifier(string part)
@@ -232,7 +232,7 @@ namespace SQLUtility
 
 		private void btnImport_Click(object sender, System.EventArgs e)
 		{
-			if (!PelreTec.api.MessageConfirm("重要提示："
+			if (!PelreTec.SunHelper.MessageConfirm("重要提示："
 				+ "导入数据前请先做好数据库备份！"
 				+ "\r\n\r\n"
 				+ "如果目标数据库非空，建议您先进行“数据检测”后再导入，这将有助于在导入前发现某些已经存在的数据。"
@@ -258,7 +258,7 @@ namespace SQLUtility
 			for (int iTable = 0; iTable < tableList.Count; iTable++) // 遍历表
 			{
 				if (PelreTec.Windows.FormProgress.Progress.Canceled
-					&& PelreTec.api.MessageConfirm("您确定要中止数据导入吗？"))
+					&& PelreTec.SunHelper.MessageConfirm("您确定要中止数据导入吗？"))
 				{
 					PelreTec.Windows.FormProgress.Progress.Stop(true);
 					return;
@@ -295,7 +295,7 @@ namespace SQLUtility
 					{
 						rowsError ++;
 						
-						if (!PelreTec.api.MessageConfirm(tblName + " 出现异常，详细信息如下："
+						if (!PelreTec.SunHelper.MessageConfirm(tblName + " 出现异常，详细信息如下："
 							+ "\r\n\r\n"
 							+ e1.Message
 							+ "\r\n\r\n"
@@ -359,7 +359,7 @@ namespace SQLUtility
 			foreach (int iTable in chklstImport.CheckedIndices) // 遍历表
 			{
 				if (PelreTec.Windows.FormProgress.Progress.Canceled
-					&& PelreTec.api.MessageConfirm("您确定要中止数据检测吗？"))
+					&& PelreTec.SunHelper.MessageConfirm("您确定要中止数据检测吗？"))
 				{
 					PelreTec.Windows.FormProgress.Progress.Stop(true);
 					return;

@@ -67,8 +67,8 @@ namespace SQLUtility
 					Pos = NameLine.IndexOf(s_name);
 					Len = s_name.Length;
 
-					s_left = api.StringCopy(NameLine, Pos -1, 1);
-					s_right = api.StringCopy(NameLine, Pos + Len, 1);
+					s_left = SunHelper.StringCopy(NameLine, Pos -1, 1);
+					s_right = SunHelper.StringCopy(NameLine, Pos + Len, 1);
 
 					if (Pos >= 0)
 					{
@@ -116,7 +116,7 @@ namespace SQLUtility
 		{
 			string s_comment = "";
 
-			if (api.StringCopy(listSource[CurrentIndex].Trim(), 0, 2) == "/*")
+			if (SunHelper.StringCopy(listSource[CurrentIndex].Trim(), 0, 2) == "/*")
 			{
 				while (CurrentIndex < listSource.Length)
 				{
@@ -381,10 +381,10 @@ namespace SQLUtility
 			ErrorDetailed = "";
 			
 			// 获取源文件编码
-			Encoding enc = api.FileGetEncoding(inputFile);
+			Encoding enc = SunHelper.FileGetEncoding(inputFile);
 
 			// 读取源文件到数组
-			if (!api.FileReadLine(inputFile, ref listSource, ref ErrorDetailed))
+			if (!SunHelper.FileReadLine(inputFile, ref listSource, ref ErrorDetailed))
 			{
 				return false;
 			}

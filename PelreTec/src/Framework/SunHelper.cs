@@ -146,9 +146,4 @@ namespace PelreTec
 		}
 		// **********************************************************************
 	}
-
-	/// <summary>
-	/// SunHelper 的另一个名字（SQLUtility 中使用）
-	/// </summary>
-	public class api : SunHelper {}
 }
