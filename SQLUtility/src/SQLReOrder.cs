@@ -57,7 +57,7 @@ namespace SQLUtility
 
 			// Returns the first dependency row name found in the line with a bracket, dot, space
 			// or line edge on both sides; empty if none match.
-			for (int i = 0; i < (int)dsObjectDep.TableRowCount(0); i++)
+			for (int i = 0; i < dsObjectDep.TableRowCount(0); i++)
 			{
 				s_name = dsObjectDep.FieldString(0, i, "name");
 				if (s_name != "")
@@ -220,7 +220,7 @@ namespace SQLUtility
 			string s_object = "";
 			string s_name, s_depname;
 
-			for (int i = 0; i < (int)dsObjectDep.TableRowCount(0); i++)
+			for (int i = 0; i < dsObjectDep.TableRowCount(0); i++)
 			{
 				s_name = dsObjectDep.FieldString(0, i, "name");
 				s_depname = dsObjectDep.FieldString(0, i, "dep_name");
@@ -460,8 +460,7 @@ namespace SQLUtility
 
 			// Output order: database, drop guards, tables, table properties, named objects in
 			// dependency order, triggers, extended properties, security.
-			string s_object;
-			s_object = dbObject;
+			string s_object = dbObject;
 			s_object += GenerateObject(SQLObjectType.IfAndDrop);
 			s_object += GenerateObject(SQLObjectType.Table);
 			s_object += GenerateObject(SQLObjectType.TableProperty);

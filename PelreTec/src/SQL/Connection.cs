@@ -89,8 +89,7 @@ namespace PelreTec.SQL
 			// so callers must close it. A failing statement closes it here.
 			try
 			{
-				SqlDataReader dr = cmd.ExecuteReader(System.Data.CommandBehavior.CloseConnection);
-				return dr;
+				return cmd.ExecuteReader(System.Data.CommandBehavior.CloseConnection);
 			}
 			catch
 			{

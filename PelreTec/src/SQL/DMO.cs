@@ -92,7 +92,7 @@ namespace PelreTec.SQL
 			ArrayList Servers = GetAvailableServers();
 			list.Items.Clear(); //一定要清除，否则会反复填充
 			for (int i = 0; i<Servers.Count; i++)
-				list.Items.Add((string)Servers[i]);
+				list.Items.Add(Servers[i]);
 			// With no servers found, "(local)" is offered as editable text.
 			if (list.Items.Count == 0)
 				list.Text = "(local)";
@@ -157,7 +157,7 @@ namespace PelreTec.SQL
 			list.Items.Clear();
 			ArrayList Databases = GetDatabases();
 			for (int i = 0; i<Databases.Count; i++)
-				list.Items.Add((string)Databases[i]);
+				list.Items.Add(Databases[i]);
 		}
 		/// <summary>
 		/// 获取当前数据库的表格列表
@@ -189,7 +189,7 @@ namespace PelreTec.SQL
 			list.Items.Clear();
 			ArrayList Tables = GetTables(UserOnly);
 			for (int i = 0; i<Tables.Count; i++)
-				list.Items.Add((string)Tables[i]);
+				list.Items.Add(Tables[i]);
 		}
 
 		public bool LogGetSize(out string file, out int size) 

@@ -105,8 +105,7 @@ namespace PelreTec.SQL
 			byte[] binary = (byte[])Data.GetSqlBinary(i);
 			if (binary.Length <= 0) return null;
 			MemoryStream stream = new MemoryStream(binary);
-			Bitmap data = new Bitmap(stream);
-			return data;
+			return new Bitmap(stream);
 		}
 
 		public int Fill(string valueField, string textField, string textField2,

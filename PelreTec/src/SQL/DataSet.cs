@@ -57,8 +57,7 @@ namespace PelreTec.SQL
 			// TableRowCount returns -1 for a null Data or an out-of-range index, and that doubles
 			// as the range check here.
 			get { 
-				int tableIDs = this.TableRowCount(TableIdx);
-				if (tableIDs == -1) return null;
+				if (this.TableRowCount(TableIdx) == -1) return null;
 				return (Data.Tables[TableIdx]);
 			}
 		}
@@ -216,8 +215,7 @@ namespace PelreTec.SQL
 			int i, n = 0;
 			for(i=0; i<srcDs.Tables.Count; i++) {
 				if (Data.Tables.Contains(srcDs.Tables[i].TableName)) continue;
-				DataTable table = srcDs.Tables[i].Copy();
-				Data.Tables.Add(table);
+				Data.Tables.Add(srcDs.Tables[i].Copy());
 				n++;
 			}
 			return n;

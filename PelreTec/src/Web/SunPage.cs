@@ -455,10 +455,9 @@ namespace PelreTec.Web
 					return "";
 				}
 				//-----
-				string fn = Request.UrlReferrer.LocalPath;
 				// Only the file name is compared, so a referrer from any host or folder with the
 				// same name passes.
-				return Path.GetFileName(fn);
+				return Path.GetFileName(Request.UrlReferrer.LocalPath);
 			}
 		}
 		//-------------------------------------------------------------
