@@ -382,11 +382,11 @@ namespace SQLUtility
 
 						for (int j = 0; j < keys.Count; j++) 
 						{
-							string cols = keys[j].ToString();
+							string col = keys[j].ToString();
 							
 							sql += (j > 0 ? " AND " : "") 
-								+ QuoteIdentifier(cols) + "=" 
-								+ PelreTec.SQL.Connection.FormatData(ds[tblName].Columns[cols].DataType, ds.FieldValue(tblName, i, cols) );
+								+ QuoteIdentifier(col) + "=" 
+								+ PelreTec.SQL.Connection.FormatData(ds[tblName].Columns[col].DataType, ds.FieldValue(tblName, i, col) );
 						}
 
 						// Each lookup returns 1 when a target row has the same key values,
