@@ -112,8 +112,8 @@ namespace PelreTec.Web
 		/// </summary>
 		private int priority = 1;
 		/// <summary>
-		/// SunSoapExtensionConfig is accessed through fields here; if it is a struct, Config hands
-		/// back a copy taken when it is read.
+		/// SunSoapExtensionConfig is a struct accessed through its fields here, so Config hands back
+		/// a copy taken when it is read.
 		/// </summary>
 		private SunSoapExtensionConfig config;
 		//---------------------------------------------------------
